@@ -1,0 +1,104 @@
+/*
+ * Subscribes to content publish, move and delete events and, for each event, reports which media
+ * bank images the affected content uses. Handlers are attached in StartAsync and detached in
+ * StopAsync, each only while AddonSettings.Enabled is true, so detaching depends on the flag still
+ * being on at stop. The handler blocks until every provider has been sent a request. Content that
+ * is not a live published page is reported with an empty image list, so each provider still
+ * receives a request for it.
+ */
+using AdaptiveImages.Configuration;
+using AdaptiveImages.Models;
+using EPiServer;
+using EPiServer.Cms.Shell;
+using EPiServer.Core;
+using EPiServer.Logging;
+using Microsoft.Extensions.Hosting;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace AdaptiveImages.Teldevik.Usage
+{
+    internal class TeldevikUsageHostedService : IHostedService
+    {
+        private readonly IContentEvents _contentEvents;
+        private readonly IHostEnvironment _environment;
+        private readonly TeldevikSettings _teldevikSettings;
+        private readonly ILogger _logger = LogManager.GetLogger(typeof(TeldevikUsageHostedService));
+
+        public TeldevikUsageHostedService(IContentEvents contentEvents, IHostEnvironment environment, TeldevikSettings teldevikSettings)
+        {
+            _contentEvents = contentEvents;
+            _environment = environment;
+            _teldevikSettings = teldevikSettings;
+        }
+
+        #region Implementation of IHostedService
+
+        public Task StartAsync(CancellationToken cancellationToken)
+        {
+            if (AddonSettings.Enabled)
+            {
+                _contentEvents.PublishedContent += OnReportImageUse;
+                _contentEvents.MovedContent += OnReportImageUse;
+                _contentEvents.DeletedContent += OnReportImageUse;
+
+                _logger.Debug("Attached event handler for reporting image usage to BMC");
+            }
+            return Task.CompletedTask;
+        }
+
+        public Task StopAsync(CancellationToken cancellationToken)
+        {
+            if (AddonSettings.Enabled)
+            {
+                _contentEvents.PublishedContent -= OnReportImageUse;
+                _contentEvents.MovedContent -= OnReportImageUse;
+                _contentEvents.DeletedContent -= OnReportImageUse;
+            }
+            return Task.CompletedTask;
+        }
+
+        #endregion
+
+        private void OnReportImageUse(object sender, ContentEventArgs e)
+        {
+            // Only PageData can pass this check, so events for blocks, and for pages that are
+            // moved to the trash or deleted, always report an empty list.
+            bool ContentIsPublished(IContent content)
+            {
+                // Don't bother checking content that is deleted or in the trash
+                if (content.IsDeleted || content.ParentLink.CompareToIgnoreWorkID(ContentReference.WasteBasket))
+                    return false;
+
+                return content is PageData pageContent && pageContent.CheckPublishedStatus(PagePublishedStatus.Published);
+            }
+
+            if (_teldevikSettings.ReportImageUse)
+            {
+                // Stays null unless the content passes the check and is coalesced to an empty
+                // sequence before reporting.
+                var imagesInUse = default(System.Collections.Generic.IEnumerable<TeldevikImage>);
+
+                if (ContentIsPublished(e.Content))
+                {
+                    imagesInUse = TeldevikUsageReporting.GetImagesInUse(e.Content);
+                }
+
+
+                // GetImagesInUse returns a lazy iterator, so each Count() here repeats the whole
+                // property lookup, and ReportUsage enumerates it again.
+                _logger.Debug($@"Reporting {imagesInUse?.Count() ?? 0} {(imagesInUse != null && imagesInUse.Count() == 1 ? "image" : "images")} in use by content ""{e.Content.Name}"" ({e.ContentLink.ID})...");
+                // Waits synchronously because content event handlers are void; any exception from
+                // the HTTP calls is rethrown here inside the event handler.
+                TeldevikUsageReporting.ReportUsage(e.Content, imagesInUse ?? Enumerable.Empty<TeldevikImage>())
+                    .GetAwaiter()
+                    .GetResult();
+            }
+            else
+            {
+                _logger.Warning("Image use reporting disabled through settings");
+            }
+        }
+    }
+}
