@@ -47,9 +47,12 @@ IImageProviderOption? FindOption(IEnumerable<IImageProviderOption>? options, str
 var providers = app.MapGroup("/imageproviders/{name}");
 providers.MapGet("/options", (string name) => Provider(name).Options);
 providers.MapGet("/search", async (string name, string option, string? q, int? page) =>
-    FindOption(Provider(name).Options, option) is { } selected
-        ? Results.Ok(await Provider(name).SearchAsync(q ?? "", [selected], page))
-        : Results.NotFound());
+{
+    var provider = Provider(name);
+    return FindOption(provider.Options, option) is { } selected
+        ? Results.Ok(await provider.SearchAsync(q ?? "", [selected], page))
+        : Results.NotFound();
+});
 providers.MapGet("/assets/{id}", (string name, string id) => Provider(name).GetAsync(id));
 providers.MapGet("/assets/{id}/url", (string name, string id) => Provider(name).GetUrlAsync(id));
 providers.MapGet("/assets/{id}/download", async (string name, string id) =>

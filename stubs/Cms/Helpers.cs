@@ -63,16 +63,14 @@ namespace AdaptiveImages.Helpers
     public static class ContentExtensions
     {
         /// <summary>Each property of type T with its owner, on the content and in the blocks it holds.</summary>
-        public static IEnumerable<(PropertyInfo, object)> GetImageProperties<T>(this IContent content) => GetImageProperties<T>((object)content);
-
-        private static IEnumerable<(PropertyInfo, object)> GetImageProperties<T>(object owner)
+        public static IEnumerable<(PropertyInfo, object)> GetImageProperties<T>(this IContent content)
         {
-            foreach (var property in owner.GetType().GetProperties())
+            foreach (var property in content.GetType().GetProperties())
             {
                 if (property.PropertyType == typeof(T))
-                    yield return (property, owner);
-                else if (typeof(BlockData).IsAssignableFrom(property.PropertyType) && property.GetValue(owner) is BlockData block)
-                    foreach (var pair in GetImageProperties<T>(block))
+                    yield return (property, content);
+                else if (typeof(BlockData).IsAssignableFrom(property.PropertyType) && property.GetValue(content) is BlockData block)
+                    foreach (var pair in block.GetImageProperties<T>())
                         yield return pair;
             }
         }

@@ -30,6 +30,7 @@ public static class ApiStandIn
         var app = builder.Build();
         var apiKey = app.Configuration["ApiKey"];
         var commonUserApiKey = app.Configuration["CommonUserApiKey"];
+        var contentTypes = new FileExtensionContentTypeProvider();
         var library = JsonSerializer.Deserialize<Library>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "library.json")), JsonSerializerOptions.Web)!;
 
         app.Use(async (context, next) =>
@@ -110,7 +111,7 @@ public static class ApiStandIn
             var file = library.Files.FirstOrDefault(f => f.Id == id);
             if (file == null)
                 return Results.NotFound();
-            new FileExtensionContentTypeProvider().TryGetContentType(file.Filename, out var contentType);
+            contentTypes.TryGetContentType(file.Filename, out var contentType);
             return Results.File(File.ReadAllBytes(PathOf(file)), contentType ?? "application/octet-stream");
         });
 
