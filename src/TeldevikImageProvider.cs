@@ -232,8 +232,8 @@ namespace AdaptiveImages.Teldevik
 
             var data = await this.GetByteArrayAsyncWithToken(metadata.DownloadUrl);
             // The file extension picks the MIME subtype: "photo.PNG" gives "image/png", and a null
-            // filename gives "image/jpg".
-            var mime = "image/" + (Path.GetExtension(metadata.Filename)?[1..].ToLower() ?? "jpg");
+            // filename, or one without an extension, gives "image/jpg".
+            var mime = "image/" + (Path.GetExtension(metadata.Filename) is { Length: > 1 } extension ? extension[1..].ToLower() : "jpg");
 
             return new ImageProviderAssetData
             {

@@ -76,5 +76,6 @@ public class ProviderTests
         var data = await Provider.DownloadAsync("2");
         Assert.Equal(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "library", "mug.png")), data.Bytes);
         Assert.Equal("image/png", data.MimeType);
+        Assert.Equal("image/jpg", (await Provider.DownloadAsync("6")).MimeType);
     }
 }

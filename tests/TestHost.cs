@@ -32,8 +32,18 @@ internal static class TestHost
     public static readonly IHost Host;
     public static readonly TeldevikImageProvider Provider;
 
+    /// <summary>While true, the API stand-in drops each connection, as an unreachable library would.</summary>
+    public static bool LibraryUnreachable;
+
     static TestHost()
     {
+        Api.Use((context, next) =>
+        {
+            if (!LibraryUnreachable)
+                return next(context);
+            context.Abort();
+            return System.Threading.Tasks.Task.CompletedTask;
+        });
         Api.StartAsync().GetAwaiter().GetResult();
         ApiUrl = Api.Urls.Single();
 

@@ -38,8 +38,13 @@ public class UsageReportingTests
     private static TeldevikUsageReportingScheduledJob Job(InMemoryContentRepository content) => new(content, content, content, TestHost.Settings);
 
     [Fact]
-    public void Publishing_reports_the_pages_images_and_moving_it_to_the_trash_reports_none()
+    public void Publishing_reports_the_images_of_a_page_or_block_and_moving_it_to_the_trash_reports_none()
     {
+        var block = new ImageBlock { ContentLink = new(102), Name = "Block", Image = Image("4") };
+        TestHost.Content.Save(block);
+        TestHost.Content.Publish(block.ContentLink);
+        Assert.Equal([4], ApiStandIn.Usage[block.ContentGuid.ToString()].FileIds);
+
         var page = Page(100);
         TestHost.Content.Save(page);
 
@@ -50,6 +55,23 @@ public class UsageReportingTests
 
         TestHost.Content.Move(page.ContentLink, ContentReference.WasteBasket);
         Assert.Empty(ApiStandIn.Usage[$"{page.ContentGuid}_en"].FileIds);
+    }
+
+    [Fact]
+    public void Publishing_succeeds_unreported_while_the_library_is_unreachable()
+    {
+        var page = Page(103);
+        TestHost.Content.Save(page);
+        TestHost.LibraryUnreachable = true;
+        try
+        {
+            TestHost.Content.Publish(page.ContentLink);
+        }
+        finally
+        {
+            TestHost.LibraryUnreachable = false;
+        }
+        Assert.False(ApiStandIn.Usage.ContainsKey($"{page.ContentGuid}_en"));
     }
 
     [Fact]

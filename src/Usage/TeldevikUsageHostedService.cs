@@ -2,9 +2,9 @@
  * Subscribes to content publish, move and delete events and, for each event, reports which media
  * bank images the affected content uses. Handlers are attached in StartAsync and detached in
  * StopAsync, each only while AddonSettings.Enabled is true, so detaching depends on the flag still
- * being on at stop. The handler blocks until every provider has been sent a request. Content that
- * is not a live published page is reported with an empty image list, so each provider still
- * receives a request for it.
+ * being on at stop. The handler blocks until every provider has been sent a request, and logs a
+ * failed report rather than failing the event. Content that is not live published is reported with
+ * an empty image list, so each provider still receives a request for it.
  */
 using AdaptiveImages.Configuration;
 using AdaptiveImages.Models;
@@ -13,6 +13,7 @@ using EPiServer.Cms.Shell;
 using EPiServer.Core;
 using EPiServer.Logging;
 using Microsoft.Extensions.Hosting;
+using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -63,15 +64,14 @@ namespace AdaptiveImages.Teldevik.Usage
 
         private void OnReportImageUse(object sender, ContentEventArgs e)
         {
-            // Only PageData can pass this check, so events for blocks, and for pages that are
-            // moved to the trash or deleted, always report an empty list.
+            // Events for content that is moved to the trash or deleted always report an empty list.
             bool ContentIsPublished(IContent content)
             {
                 // Don't bother checking content that is deleted or in the trash
                 if (content.IsDeleted || content.ParentLink.CompareToIgnoreWorkID(ContentReference.WasteBasket))
                     return false;
 
-                return content is PageData pageContent && pageContent.CheckPublishedStatus(PagePublishedStatus.Published);
+                return content is PageData pageContent ? pageContent.CheckPublishedStatus(PagePublishedStatus.Published) : content.IsPublished();
             }
 
             if (_teldevikSettings.ReportImageUse)
@@ -89,11 +89,18 @@ namespace AdaptiveImages.Teldevik.Usage
                 // GetImagesInUse returns a lazy iterator, so each Count() here repeats the whole
                 // property lookup, and ReportUsage enumerates it again.
                 _logger.Debug($@"Reporting {imagesInUse?.Count() ?? 0} {(imagesInUse != null && imagesInUse.Count() == 1 ? "image" : "images")} in use by content ""{e.Content.Name}"" ({e.ContentLink.ID})...");
-                // Waits synchronously because content event handlers are void; any exception from
-                // the HTTP calls is rethrown here inside the event handler.
-                TeldevikUsageReporting.ReportUsage(e.Content, imagesInUse ?? Enumerable.Empty<TeldevikImage>())
-                    .GetAwaiter()
-                    .GetResult();
+                // Waits synchronously because content event handlers are void; an exception from
+                // the HTTP calls is logged, so that it does not fail the editor's operation.
+                try
+                {
+                    TeldevikUsageReporting.ReportUsage(e.Content, imagesInUse ?? Enumerable.Empty<TeldevikImage>())
+                        .GetAwaiter()
+                        .GetResult();
+                }
+                catch (Exception ex)
+                {
+                    _logger.Error($"Failed to report image use by content \"{e.Content.Name}\" ({e.ContentLink.ID})", ex);
+                }
             }
             else
             {

@@ -3,16 +3,18 @@
  * properties. It picks content types by reflecting over their model classes, lists every content
  * item of each type and passes the published ones through the same lookup and reporting calls that
  * the event handler uses. Stopping sets a flag that is checked before each item, so a stop takes
- * effect between items and never during a report. Any exception ends the run with a summary of the
- * counts reached so far.
+ * effect between items and never during a report. Any exception is logged and ends the run with a
+ * summary of the counts reached so far.
  */
 using AdaptiveImages.Helpers;
 using EPiServer;
 using EPiServer.Cms.Shell;
 using EPiServer.Core;
 using EPiServer.DataAbstraction;
+using EPiServer.Logging;
 using EPiServer.PlugIn;
 using EPiServer.Scheduler;
+using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -28,6 +30,7 @@ namespace AdaptiveImages.Teldevik.Usage
         private readonly IContentTypeRepository _contentTypeRepository;
         private readonly IContentModelUsage _contentModelUsage;
         private readonly TeldevikSettings _teldevikSettings;
+        private readonly ILogger _logger = LogManager.GetLogger(typeof(TeldevikUsageReportingScheduledJob));
 
         /// <summary>
         /// Set by Stop and never cleared in this class, so after a stop any later Execute on the
@@ -102,10 +105,10 @@ namespace AdaptiveImages.Teldevik.Usage
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                // The exception is swallowed and not logged; the job ends with this text as its
-                // result.
+                // The exception is logged; the job ends with this text as its result.
+                _logger.Error("Image usage reporting failed", ex);
                 return $"Failed after reporting {NumberOfImagesLabel()} from {content} content items across {types} content types.";
             }
 
