@@ -120,7 +120,7 @@ namespace AdaptiveImages.Teldevik
             var cookieExpirationSeconds = Math.Max(0, _imageProvider.Settings.TokenExpiration - 30);
             var httpContext = _contextAccessor.Service.HttpContext;
             var protectedValue = Protector.Protect(GetUserEmailHash(SecurityUtil.GetEmail(PrincipalInfo.CurrentPrincipal)) + "||" + token);
-            httpContext?.Response.Cookies.Append(_imageProvider.Settings.TokenCookieName, protectedValue, new Microsoft.AspNetCore.Http.CookieOptions()
+            httpContext?.Response.Cookies.Append(_imageProvider.Settings.TokenCookieName, protectedValue, new CookieOptions()
             {
                 Expires = DateTimeOffset.UtcNow.AddSeconds(cookieExpirationSeconds),
                 HttpOnly = true,

@@ -14,6 +14,7 @@ using EPiServer.Core;
 using EPiServer.Logging;
 using Microsoft.Extensions.Hosting;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -78,7 +79,7 @@ namespace AdaptiveImages.Teldevik.Usage
             {
                 // Stays null unless the content passes the check and is coalesced to an empty
                 // sequence before reporting.
-                var imagesInUse = default(System.Collections.Generic.IEnumerable<TeldevikImage>);
+                IEnumerable<TeldevikImage>? imagesInUse = null;
 
                 if (ContentIsPublished(e.Content))
                 {

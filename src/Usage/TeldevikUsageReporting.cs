@@ -58,7 +58,7 @@ namespace AdaptiveImages.Teldevik.Usage
 
                 if (content is BlockData block)
                 {
-                    var uniqueId = default(string);
+                    string uniqueId;
 
                     // Localizable blocks are keyed per language like pages; other blocks use the
                     // bare GUID, so one entry covers all languages.
