@@ -49,7 +49,7 @@ namespace AdaptiveImages.Teldevik
                 throw new Exception("No token response.");
 
             // The body carries its own status, separate from the HTTP status code.
-            if (dto.Status != 200)
+            if (dto.Status != StatusCodes.Status200OK)
                 throw new Exception("Error retrieving token.");
 
             return dto.Token?.Key;

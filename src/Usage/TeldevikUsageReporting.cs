@@ -84,7 +84,7 @@ namespace AdaptiveImages.Teldevik.Usage
             }
             catch
             {
-                _logger.Service.LogError("Failed to report image usage for content with ID: {guid}", new object[] { content?.ContentLink?.ID });
+                _logger.Service.LogError("Failed to report image usage for content with ID: {contentId}", new object[] { content?.ContentLink?.ID });
             }
 
             return null;
